@@ -28,9 +28,19 @@ namespace ccupdater
 
         private void app_update()
         {
-            WebClient wc = new WebClient();
-            var version = wc.DownloadString("http://updates.example/app/latest_version.txt");
-            downloadurl = downloadurl + version.Trim() + ".zip";
+            try
+            {
+                using (WebClient wc = new WebClient())
+                {
+                    var version = wc.DownloadString("http://updates.example/app/latest_version.txt");
+                    downloadurl = downloadurl + version.Trim() + ".zip";
+                }
+            }
+            catch (WebException ex)
+            {
+                UpdateFailed(ex.Message);
+                return;
+            }
 
             Process[] processes = Process.GetProcessesByName(CCPROCESS);
             foreach(Process p in processes)
@@ -50,7 +60,7 @@ namespace ccupdater
                 webClient.DownloadProgressChanged += UpdateProgress;
                 webClient.DownloadFileCompleted += DownloadCompleted;
 
-                webClient.DownloadFileAsync(new Uri(downloadurl), "Release.zip");
+                webClient.DownloadFileAsync(new Uri(downloadurl), AppDomain.CurrentDomain.BaseDirectory + "\\Release.zip");
 
             }
         }
@@ -65,6 +75,11 @@ namespace ccupdater
 
         private void DownloadCompleted(object sender, AsyncCompletedEventArgs e)
         {
+            if (e.Error != null || e.Cancelled)
+            {
+                UpdateFailed(e.Error?.Message);
+                return;
+            }
             this.Dispatcher.Invoke(() =>
             {
                 progressbar_install.Value = 0;
@@ -79,8 +94,14 @@ namespace ccupdater
                 int sum = 1;
                 foreach (ZipArchiveEntry entry in archive.Entries)
                 {
-                    string destinationPath = System.IO.Path.Combine(extractPath, entry.FullName);
+                    string destinationPath = System.IO.Path.GetFullPath(System.IO.Path.Combine(extractPath, entry.FullName));
                     string dirPath = System.IO.Path.GetDirectoryName(destinationPath);
+
+                    if (!destinationPath.StartsWith(extractPath, StringComparison.OrdinalIgnoreCase))
+                    {
+                        UpdateFailed(entry.FullName);
+                        return;
+                    }
 
                     if(!Directory.Exists(dirPath))
                     {
@@ -106,7 +127,7 @@ namespace ccupdater
 
             Thread.Sleep(1000);
             File.Delete(ZipPath);
-            Process.Start(CCPROCESS);
+            Process.Start(System.IO.Path.Combine(extractPath, CCPROCESS + ".exe"));
 
             {
                 
@@ -116,6 +137,14 @@ namespace ccupdater
                 });
             }
 
+        }
+
+        private void UpdateFailed(String reason)
+        {
+            this.Dispatcher.Invoke(() =>
+            {
+                textblock_status.Text = "업데이트에 실패했습니다.\n" + reason;
+            });
         }
 
         private void application_loaded(object sender, RoutedEventArgs e)
