@@ -129,14 +129,10 @@ namespace ccupdater
             File.Delete(ZipPath);
             Process.Start(System.IO.Path.Combine(extractPath, CCPROCESS + ".exe"));
 
+            this.Dispatcher.Invoke(() =>
             {
-                
-                this.Dispatcher.Invoke(() =>
-                {
-                    this.Close();
-                });
-            }
-
+                this.Close();
+            });
         }
 
         private void UpdateFailed(String reason)
