@@ -116,7 +116,7 @@ namespace ccupdater
 
                     this.Dispatcher.Invoke(() =>
                     {
-                        progressbar_install.Value = (double)sum / (double)archive.Entries.Count * 100;
+                        progressbar_install.Value = (double)sum / archive.Entries.Count * 100;
                         textblock_status.Text = String.Format("압축을 해제합니다.\n ( {0} / {1})", sum, archive.Entries.Count);
                     });
                     sum++;
