@@ -20,6 +20,7 @@ namespace ccupdater
     {
         String downloadurl = "http://updates.example/app/assets/download/";
         const String CCPROCESS = "cc2";
+        readonly String ZipPath = AppDomain.CurrentDomain.BaseDirectory + "\\Release.zip";
 
         public MainWindow()
         {
@@ -60,7 +61,7 @@ namespace ccupdater
                 webClient.DownloadProgressChanged += UpdateProgress;
                 webClient.DownloadFileCompleted += DownloadCompleted;
 
-                webClient.DownloadFileAsync(new Uri(downloadurl), AppDomain.CurrentDomain.BaseDirectory + "\\Release.zip");
+                webClient.DownloadFileAsync(new Uri(downloadurl), ZipPath);
 
             }
         }
@@ -85,7 +86,6 @@ namespace ccupdater
                 progressbar_install.Value = 0;
                 textblock_status.Text = "압축을 해제합니다.";
             });
-            string ZipPath = AppDomain.CurrentDomain.BaseDirectory + "\\Release.zip";
             string extractPath = AppDomain.CurrentDomain.BaseDirectory;
             
 
